@@ -21,6 +21,9 @@ public sealed record FileDownloadProgress(
     /// </summary>
     public int NetworkBytesRead { get; init; }
 
+    /// <summary>Wait before the next attempt, when this report announces one.</summary>
+    public TimeSpan? CooldownDelay { get; init; }
+
     /// <summary>Present only while an archive is being assembled.</summary>
     public ArchiveAssemblyProgress? Assembly { get; init; }
 

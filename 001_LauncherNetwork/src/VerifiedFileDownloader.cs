@@ -130,7 +130,7 @@ public static class VerifiedFileDownloader
                         // checked both size and hash.
                         File.Move(tempPath, targetPath, overwrite: true);
                         activeCooldown.RecordSuccess(source.Uri);
-                        return new FileDownloadResult(source.Mirror, expectedSize, totalAttempts, expectedSha256, TimeSpan.Zero);
+                        return new FileDownloadResult(relativePath, targetPath, source.Mirror, expectedSize, expectedSha256);
                     }
                     catch (HttpRequestException exception) when (exception.StatusCode == HttpStatusCode.NotFound)
                     {
@@ -444,7 +444,7 @@ public static class VerifiedFileDownloader
     /// Rejects mirrors that are not absolute http or https URLs, and paths that are empty or
     /// contain "." or ".." segments.
     /// </summary>
-    private static Uri BuildDownloadUri(string mirror, string relativePath)
+    internal static Uri BuildDownloadUri(string mirror, string relativePath)
     {
         if (!Uri.TryCreate(mirror, UriKind.Absolute, out var baseUri))
         {
@@ -500,7 +500,7 @@ public static class VerifiedFileDownloader
     /// Holds the retry time from Retry-After as an absolute time, or null if the header was
     /// missing. Deriving from IOException makes the mirror loop treat it as temporary.
     /// </summary>
-    private sealed class TemporaryServerException(
+    internal sealed class TemporaryServerException(
         HttpStatusCode statusCode, DateTimeOffset? retryAt)
         : IOException($"Временная ошибка сервера: HTTP {(int)statusCode}.")
     {

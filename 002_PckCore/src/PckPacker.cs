@@ -170,7 +170,7 @@ public static class PckPacker
         File.Move(tempOutput, output);
     }
 
-    private static byte[] BuildEntryV3(PckArchiveEntry entry, Encoding gbk)
+    internal static byte[] BuildEntryV3(PckArchiveEntry entry, Encoding gbk)
     {
         var result = new byte[EntrySizeV3];
         byte[] path = gbk.GetBytes(entry.Path);
@@ -187,7 +187,7 @@ public static class PckPacker
         return result;
     }
 
-    private static void WriteFooterV3
+    internal static void WriteFooterV3
 (BinaryWriter bw, long fileTableOffset,
 int entryCount, PckKeyProfile profile)
     {
@@ -215,7 +215,7 @@ int entryCount, PckKeyProfile profile)
         bw.Write((short)2);
     }
 
-    private static void ValidatePath(string path, Encoding gbk)
+    internal static void ValidatePath(string path, Encoding gbk)
     {
         if (string.IsNullOrWhiteSpace(path)) throw new InvalidDataException("Empty PCK path.");
         // Rooted paths are rejected, as are paths that leave the source folder through a ..
@@ -226,7 +226,7 @@ int entryCount, PckKeyProfile profile)
             throw new InvalidDataException("PCK path is longer than 260 GBK bytes: " + path);
     }
 
-    private static byte[] Compress(byte[] data)
+    internal static byte[] Compress(byte[] data)
     {
         // The compressor is disposed before ToArray so that its final block and zlib trailer are
         // in the buffer.

@@ -190,7 +190,7 @@ public static class PckPackerV2
         File.Move(tempOutput, output);
     }
 
-    private static byte[] BuildEntryV2(PckArchiveEntry entry, Encoding gbk)
+    internal static byte[] BuildEntryV2(PckArchiveEntry entry, Encoding gbk)
     {
         var result = new byte[EntrySizeV2];
         byte[] path = gbk.GetBytes(entry.Path);
@@ -215,7 +215,7 @@ public static class PckPackerV2
         return result;
     }
 
-    private static void WriteFooterV2(
+    internal static void WriteFooterV2(
         BinaryWriter bw,
         long fileTableOffset,
         int entryCount,
@@ -244,7 +244,7 @@ public static class PckPackerV2
         bw.Write((short)2);
     }
 
-    private static void ValidatePath(string path, Encoding gbk)
+    internal static void ValidatePath(string path, Encoding gbk)
     {
         if (string.IsNullOrWhiteSpace(path))
         {
@@ -266,7 +266,7 @@ public static class PckPackerV2
         }
     }
 
-    private static byte[] Compress(byte[] data)
+    internal static byte[] Compress(byte[] data)
     {
         if (data.Length == 0)
         {

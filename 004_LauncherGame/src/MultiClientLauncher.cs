@@ -1,7 +1,7 @@
 /*
  * Starts game clients for a validated set of enabled accounts. If no enabled account has
  * credentials, it starts one client with no account override. Otherwise it starts one client per
- * credentialed account in list order, waiting the configured delay between consecutive starts. It
+ * credentialed account in list order, each through LaunchAdmission, waiting the configured delay between consecutive starts. It
  * returns every started client together with the delay used.
  */
 using Launcher.Core;
@@ -41,7 +41,8 @@ public static class MultiClientLauncher
         if (credentialAccounts.Count == 0)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            launched.Add(GameLauncher.Start(config, accountOverride: null, options.RenderNoFocus));
+            launched.Add(await LaunchAdmission.StartAsync(
+                config, () => GameLauncher.Start(config, null, options.RenderNoFocus), admissionProgress, cancellationToken));
             return new MultiClientLaunchResult(launched, options.DelaySeconds);
         }
 
@@ -49,7 +50,8 @@ public static class MultiClientLauncher
         {
             cancellationToken.ThrowIfCancellationRequested();
             var account = credentialAccounts[index];
-            launched.Add(GameLauncher.Start(config, account, options.RenderNoFocus));
+            launched.Add(await LaunchAdmission.StartAsync(
+                config, () => GameLauncher.Start(config, account, options.RenderNoFocus), admissionProgress, cancellationToken));
 
             // No delay follows the last start, so three accounts at 2 seconds wait 4 seconds in
             // total.

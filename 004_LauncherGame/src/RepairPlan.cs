@@ -1,5 +1,5 @@
 /*
- * Builds the list of manifest files whose check result is anything other than Valid. Each manifest
+ * Builds the list of manifest files whose check result is anything other than Ok. Each manifest
  * path is matched to its check entry with separators normalized and case ignored. The plan exposes
  * the file count, total bytes and whether it is empty.
  */
@@ -43,7 +43,7 @@ public static class RepairPlanBuilder
                 throw new InvalidDataException(
                     "Для файла manifest отсутствует результат проверки:\r\n" + entry.Path);
 
-            if (result.State != ClientFileState.Valid)
+            if (result.State != ClientFileState.Ok)
                 items.Add(new RepairPlanItem(
                     entry.Path, entry.Size, entry.Sha256, result.State));
         }

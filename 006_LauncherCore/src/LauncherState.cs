@@ -12,5 +12,9 @@ public enum LauncherState
     UpdatingLauncher,
     Ready,
     Launching,
-    Error
+    Error,
+    DownloadingPck,
+    CheckingFiles,
+    Updating,
+    Applying
 }

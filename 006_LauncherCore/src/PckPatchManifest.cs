@@ -12,6 +12,22 @@ using System.Text.Json.Serialization;
 
 namespace Launcher.Core;
 
+public sealed class PckPatchManifest
+{
+    public IReadOnlyList<PckArchiveManifest> Archives { get; init; } = Array.Empty<PckArchiveManifest>();
+}
+
+public sealed class PckArchiveManifest
+{
+    public string Name { get; init; } = string.Empty;
+    public IReadOnlyList<PckArchivePhysicalFile> Files { get; init; } = Array.Empty<PckArchivePhysicalFile>();
+    public string InternalManifestPath { get; init; } = string.Empty;
+    public long InternalManifestSize { get; init; }
+    public string InternalManifestSha256 { get; init; } = string.Empty;
+    public int InternalFileCount { get; init; }
+    public IReadOnlyList<PckPayloadBundle>? PayloadBundles { get; init; }
+}
+
 public sealed class PckInternalManifest
 {
     public string ArchiveName { get; init; } = string.Empty;
