@@ -192,7 +192,7 @@ internal static class FullClientInstaller
 		var progress = new BatchTransferReporter(
 			repair.Files.Select(x => (x.RelativePath, x.Size)),
 			batchProgress,
-			ownsProgress: true);
+			requireVerifiedCompletion: true);
 		downloadReport(new LauncherStatus(
 			LauncherState.Downloading,
 			$"Загружено {check.Ok}/{check.Total}: подготовка скачивания...",

@@ -513,8 +513,8 @@ public sealed class LauncherCoordinator
                                         "delta",
                                         downloadReport),
                                     cancellationToken,
-                                    payloadBundle: bundle,
-                                    payloadBundleProgress: bundleProgress);
+                                    bundle: bundle,
+                                    packageProgress: bundleProgress);
 
                                 applyReport(new LauncherStatus(
                                     LauncherState.DownloadingPck,

@@ -1,6 +1,6 @@
 /*
  * Checks for a newer launcher and, when one exists, prepares and starts an external updater to
- * swap it in. TryStartAsync fetches release metadata from a primary address with one fallback.
+ * swap it in. TryStartAsync fetches release metadata from the configured address with one fallback mirror.
  * EnsureUpdaterAsync then makes sure the updater executable on disk matches its own manifest, and
  * the new launcher package is downloaded into the base directory. Finally the updater is started
  * with this process's ID. The method returns false when no update is available and true once the
@@ -37,14 +37,14 @@ public static class LauncherSelfUpdateService
         Action<LauncherStatus> applyStatus,
         CancellationToken cancellationToken = default)
     {
-        const string checkUrl = "https://updates.launcher.example/launcher.json";
-        const string mirrorCheckUrl = "https://mirror.launcher.example/launcher.json";
+        string checkUrl = config.LauncherUpdateManifestUrl;
+        const string mirrorCheckRoot = "https://mirror.launcher.example/";
         LauncherUpdateCheckResult check;
         try
         {
             check = await ReleaseMetadataFallback.FetchAsync(
                 checkUrl,
-                [mirrorCheckUrl],
+                [mirrorCheckRoot],
                 "launcher.json",
                 (url, token) => LauncherUpdateClient.CheckAsync(config.LauncherVersion, url, token),
                 cancellationToken);

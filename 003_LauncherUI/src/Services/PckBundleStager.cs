@@ -56,7 +56,7 @@ internal static class PckBundleStager
                 // file exists beside the package.
                 if (allowRanges && freeSpace / 2 >= bundle.Size
                     && bundle.Size >= 64L * 1024 * 1024 && !File.Exists(packagePath + ".download"))
-                    await ParallelRangeDownloader.DownloadAsync(stageRoot, bundle.Path, bundle.Size, bundle.Sha256, DownloadMirrorOrder.SplitReleaseMirrors(mirrors).ReleaseAssets, packageProgress, token, mirrors: mirrors);
+                    await ParallelRangeDownloader.DownloadAsync(stageRoot, bundle.Path, bundle.Size, bundle.Sha256, DownloadMirrorOrder.SplitReleaseMirrors(mirrors).Active, packageProgress, token, mirrors: mirrors);
                 else await VerifiedFileDownloader.DownloadAndReplaceAsync(stageRoot, bundle.Path, bundle.Size, bundle.Sha256, mirrors, packageProgress, token);
             }
             packageProgress.CompleteFile(bundle.Path, bundle.Size);

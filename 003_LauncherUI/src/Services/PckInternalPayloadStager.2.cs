@@ -166,8 +166,8 @@ internal static class PckInternalPayloadStager
                     destinations,
                     staged,
                     mirrors,
-                    useDedicatedStaging: bulkWorkerLimit > StandardParallelDownloads,
-                    requiredFreeBytes: availableFreeSpace - totalBytes,
+                    allowRanges: bulkWorkerLimit > StandardParallelDownloads,
+                    freeSpace: availableFreeSpace - totalBytes,
                     packageProgress,
                     progress,
                     cancellationToken);

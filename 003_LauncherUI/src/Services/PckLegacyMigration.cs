@@ -110,7 +110,7 @@ internal static class PckLegacyMigration
             LauncherPckPrivateProfile.Server,
             Array.Empty<PckDeltaOperation>());
 
-        PckInfo after = PckReader.ReadInfo(
+        PckArchiveInfo after = PckReader.ReadInfo(
             archivePath,
             LauncherPckPrivateProfile.Server);
 
