@@ -58,8 +58,8 @@ public partial class SettingsWindow : Window
         // matching item leaves the combo empty.
         DelayComboBox.SelectedValue = DelaySeconds.ToString();
         RenderNoFocusCheckBox.IsChecked = RenderNoFocus;
-        // A stored FPS value with no matching item (say 90) leaves this combo empty, and
-        // ReadComboInt then throws on save until the user picks one.
+        // The FPS lists offer exactly the values their stores accept, so a loaded value always
+        // has a matching item.
         BackgroundFpsComboBox.SelectedValue = BackgroundFpsPreferenceStore.Load().ToString();
         ActiveFpsComboBox.SelectedValue = ActiveFpsPreferenceStore.Load().ToString();
         

@@ -282,9 +282,9 @@ public sealed class MainViewModel : ViewModelBase
         // A whole-client file download is recognised by the "Загружено " prefix together with a
         // successful count match.
         var fileDownload = match.Success && message.StartsWith("Загружено ", StringComparison.Ordinal);
-        // Counts as downloading only while Checking or UpdatingLauncher, and only while bytes or
+        // Counts as downloading only while Downloading or updating the launcher, and only while bytes or
         // files remain. For example, 1000 of 1000 bytes with 5 of 5 files is not downloading.
-        var isDownloading = (status.State == LauncherState.Checking || status.State == LauncherState.UpdatingLauncher) &&
+        var isDownloading = (status.State is LauncherState.Downloading or LauncherState.Updating or LauncherState.Applying) &&
             (status.TotalBytes > status.CompletedBytes || (fileDownload && totalFiles > verified));
 
         if (isDownloading)
@@ -332,7 +332,7 @@ public sealed class MainViewModel : ViewModelBase
                 ? size
                 : size + " · " + details;
         }
-        else if (fileDownload && status.State == LauncherState.Checking)
+        else if (fileDownload && status.State == LauncherState.Downloading)
         {
             TransferDetailsText = $"{FormatBytes(status.CompletedBytes)} / {FormatBytes(status.TotalBytes)} · {verified} / {totalFiles} файлов";
         }
@@ -416,7 +416,7 @@ public sealed class MainViewModel : ViewModelBase
 
         switch (status.State)
         {
-            case LauncherState.UpToDate:
+            case LauncherState.Ready:
                 SetStatusPresentation(
                     "Сервис обновлений доступен",
                     string.IsNullOrWhiteSpace(_knownRemoteVersion)
@@ -426,7 +426,8 @@ public sealed class MainViewModel : ViewModelBase
                     "✓", 45, 151, 61);
                 break;
 
-            case LauncherState.Repairing:
+            case LauncherState.Checking:
+            case LauncherState.DownloadingPck:
                 // Message prefixes are checked in order. Anything unmatched falls back to the
                 // generic "checking for updates" text, with the second line picked by whether
                 // "manifest" appears in the message.
@@ -470,7 +471,7 @@ public sealed class MainViewModel : ViewModelBase
                 }
                 break;
 
-            case LauncherState.Checking:
+            case LauncherState.Downloading:
                 // The headline depends first on whether a local operation runs, then on the
                 // whole-client download prefix, and otherwise shows an update download.
                 SetStatusPresentation(
@@ -482,7 +483,7 @@ public sealed class MainViewModel : ViewModelBase
                     "↓", 205, 122, 24);
                 break;
 
-            case LauncherState.Verifying:
+            case LauncherState.CheckingFiles:
                 SetStatusPresentation(
                     "Проверяем файлы клиента...",
                     "Сверяем содержимое с manifest",
@@ -490,7 +491,8 @@ public sealed class MainViewModel : ViewModelBase
                     "↻", 190, 124, 32);
                 break;
 
-            case LauncherState.UpdatingLauncher:
+            case LauncherState.Updating:
+            case LauncherState.Applying:
                 SetStatusPresentation(
                     "Обновляем Launcher...",
                     "Получаем новую версию Launcher",
