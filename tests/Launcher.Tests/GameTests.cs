@@ -71,8 +71,8 @@ public sealed class GameTests
         var result = GameLauncher.Start(config, new GameAccountProfile { UserName = "bob", Password = "pw" }, true);
 
         Assert.Equal(dir["game"], result.WorkingDirectory);
-        using var process = System.Diagnostics.Process.GetProcessById(result.ProcessId);
-        await process.WaitForExitAsync();
+        for (int wait = 0; wait < 100 && !(File.Exists(output) && File.ReadAllText(output).EndsWith('\n')); wait++)
+            await Task.Delay(50);
         Assert.Equal("-w user:bob pwd:pw rendernofocus", File.ReadAllText(output).Trim());
         Assert.Throws<InvalidOperationException>(() => GameLauncher.Start(new LauncherConfig { ClientRoot = dir.Path, GameExecutable = "game/none.sh" }));
     }
