@@ -44,6 +44,8 @@ public static class VerifiedFileDownloader
         // and later calls can resume it.
         var targetPath = LocalPathGuard.ResolveWithinRoot(clientRoot, relativePath);
         var tempPath = targetPath + ".part";
+        // The ".part" file is written beside the target, so its folder must exist first.
+        Directory.CreateDirectory(Path.GetDirectoryName(targetPath)!);
         if (expectedSize <= 0)
         {
             throw new ArgumentOutOfRangeException(nameof(expectedSize), "SHA-256 нужен только для файлов больше 0 байт.");
@@ -125,7 +127,6 @@ public static class VerifiedFileDownloader
                             expectedSize, expectedHash, totalAttempts,
                             progress, previousMirror, networkTimeout,
                             cancellationToken);
-                        Directory.CreateDirectory(Path.GetDirectoryName(targetPath)!);
                         // The target is replaced only after DownloadOrResumeToTempAsync has
                         // checked both size and hash.
                         File.Move(tempPath, targetPath, overwrite: true);
