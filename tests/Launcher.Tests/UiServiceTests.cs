@@ -1,3 +1,4 @@
+using Launcher.Core;
 using Launcher.Game;
 using Launcher.UI.Services;
 
@@ -21,6 +22,18 @@ public sealed class AccountServiceTests
         Assert.Equal(["u1", "u2", "u3", "u4", "u5"], slots.Take(5).Select(slot => slot.UserName));
         Assert.Equal(AccountCapacityPolicy.ActiveLimit, slots.Count(slot => slot.Enabled));
         Assert.All(slots.Skip(5), slot => Assert.False(slot.HasCredentials || slot.Enabled));
+    }
+
+    [Fact]
+    public void ActivityLogWritesEachNewStatusOnce()
+    {
+        string log = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Welrirel", "Launcher", "launcher.log");
+        File.Delete(log);
+        LauncherActivityLog.Write(new LauncherStatus(LauncherState.Downloading, "Загрузка", 10));
+        LauncherActivityLog.Write(new LauncherStatus(LauncherState.Downloading, "Загрузка", 20));
+        LauncherActivityLog.Write(new LauncherStatus(LauncherState.Ready, "Готово", 100));
+
+        Assert.Equal(["Downloading Загрузка", "Ready Готово"], File.ReadAllLines(log).Select(line => line[(line.IndexOf(' ') + 1)..]));
     }
 
     [Fact]

@@ -41,7 +41,12 @@ public static class LauncherAccountService
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         var temporary = path + ".tmp";
         File.WriteAllText(temporary, JsonSerializer.Serialize(
-            new StoredAccounts { DelaySeconds = delaySeconds, RenderNoFocus = renderNoFocus, Accounts = profiles },
+            new
+            {
+                DelaySeconds = delaySeconds,
+                RenderNoFocus = renderNoFocus,
+                Accounts = profiles.Select(profile => new { profile.Name, profile.UserName, profile.Password, profile.Enabled })
+            },
             Options));
         File.Move(temporary, path, true);
     }
