@@ -37,9 +37,10 @@ public sealed class NetworkTests
         Assert.Equal(served.Url + "files/", result.Mirror);
         Assert.Equal(data, File.ReadAllBytes(client["copy/data.bin"]));
 
-        await Assert.ThrowsAsync<AggregateException>(() => VerifiedFileDownloader.DownloadAndReplaceAsync(
-            client.Path, "other.bin", data.Length, Data.Sha(Data.Random(200_000, 3)), [served.Url + "files/"], cooldown: new MirrorCooldown()));
-        Assert.False(File.Exists(client["other.bin"]));
+        var refused = await Assert.ThrowsAsync<AggregateException>(() => VerifiedFileDownloader.DownloadAndReplaceAsync(
+            client.Path, "data.bin", data.Length, Data.Sha(Data.Random(200_000, 3)), [served.Url + "files/"], cooldown: new MirrorCooldown()));
+        Assert.IsType<InvalidDataException>(Assert.Single(refused.InnerExceptions));
+        Assert.Equal(data, File.ReadAllBytes(client["data.bin"]));
     }
 
     [Fact]

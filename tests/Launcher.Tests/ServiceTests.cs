@@ -350,7 +350,7 @@ public sealed class InstallerAndUpdateTests
     }
 
     [Fact]
-    public async Task InstallRefusesAManifestThatReplacesTheLauncher()
+    public async Task InstallRefusesAManifestThatReplacesTheLauncherOrHasAnotherHash()
     {
         var (server, served) = await InstallServerAsync("Welrirel.exe");
         await using var _ = served;
@@ -360,6 +360,17 @@ public sealed class InstallerAndUpdateTests
         await Assert.ThrowsAsync<InvalidDataException>(() =>
             FullClientInstaller.InstallConfiguredAsync(InstallConfig(client.Path, served.Url), _ => { }, CancellationToken.None));
         Assert.False(File.Exists(client["element/client.exe"]));
+
+        // A manifest whose hash differs from the configured one is not used at all.
+        var pinned = new LauncherConfig
+        {
+            ClientRoot = client.Path,
+            InstallManifestUrl = served.Url + "install/manifest.json",
+            InstallManifestSha256 = new string('0', 64),
+            InstallMirrorRoots = [served.Url + "install-files/"]
+        };
+        await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            FullClientInstaller.InstallConfiguredAsync(pinned, _ => { }, CancellationToken.None));
     }
 
     [Fact]

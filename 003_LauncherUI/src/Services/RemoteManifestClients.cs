@@ -42,7 +42,7 @@ internal static class RemoteClientVersionClient
     }
 }
 
-internal sealed record RemoteManifestResult(ClientManifest Manifest, string Sha256);
+internal sealed record RemoteManifestResult(ClientManifest Manifest);
 
 internal static class RemoteManifestClient
 {
@@ -56,7 +56,7 @@ internal static class RemoteManifestClient
             RemoteMetadataHttp.CheckSha256(body, expectedSha256, url);
         ClientManifest manifest = JsonSerializer.Deserialize<ClientManifest>(body, RemoteMetadataHttp.Options)
             ?? throw new InvalidDataException("Manifest пуст.");
-        return new RemoteManifestResult(manifest, Convert.ToHexString(SHA256.HashData(body)));
+        return new RemoteManifestResult(manifest);
     }
 }
 
