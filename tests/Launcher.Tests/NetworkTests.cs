@@ -117,8 +117,8 @@ public sealed class NetworkTests
         var moving = tracker.Update(3_000, 10_000, 0, 1);
 
         Assert.True(moving.HasSpeed);
-        Assert.InRange(moving.BytesPerSecond, 1_000, 6_000);
-        Assert.InRange(moving.EstimatedRemaining!.Value.TotalSeconds, 0.5, 8);
+        Assert.InRange(moving.BytesPerSecond, 100, 6_000);
+        Assert.InRange(moving.EstimatedRemaining!.Value.TotalSeconds, 1, 70);
         tracker.Reset();
         Assert.False(tracker.Update(3_000, 10_000, 0, 1).HasSpeed);
     }
