@@ -15,7 +15,7 @@ public static class LocalPathGuard
             throw new InvalidDataException("Некорректный путь файла: " + relativePath);
         }
 
-        string fullPath = Path.GetFullPath(Path.Combine(fullRoot, relative));
+        string fullPath = Path.GetFullPath(Path.Combine(fullRoot + Path.DirectorySeparatorChar, relative));
         if (!fullPath.StartsWith(fullRoot + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
         {
             throw new InvalidDataException("Путь выходит за пределы папки: " + relativePath);

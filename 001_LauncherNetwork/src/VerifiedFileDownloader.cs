@@ -76,6 +76,9 @@ public static class VerifiedFileDownloader
         // this set.
         var missing = new HashSet<string>(StringComparer.Ordinal);
         var temporaryErrors = new List<Exception>();
+        // Attempts each mirror has used, kept across cooldown waits, so three attempts in all
+        // finish a mirror.
+        var attemptsUsed = new Dictionary<string, int>(StringComparer.Ordinal);
         var totalAttempts = 0;
         // Starts as the first mirror, so the first report for that mirror has no PreviousMirror.
         var previousMirror = available[0].Mirror;
@@ -107,7 +110,7 @@ public static class VerifiedFileDownloader
             foreach (var source in availableNow)
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                for (var attempt = 1; attempt <= 3; attempt++)
+                for (var attempt = attemptsUsed.GetValueOrDefault(source.Mirror) + 1; attempt <= 3; attempt++)
                 {
                     totalAttempts++;
                     // Each attempt gets a fresh linked source. The idle timer cancels only this
@@ -181,12 +184,14 @@ public static class VerifiedFileDownloader
 
                         previousMirror = source.Mirror;
                         temporaryErrors.Add(exception);
-                        // When there is a positive delay, the mirror is not marked missing. It
-                        // stays eligible and comes back through the outer loop's cooldown wait. A
-                        // Retry-After time already in the past gives a delay of zero or less, so
-                        // the normal retry rules apply instead.
-                        if (retryDelay is { } delay && delay > TimeSpan.Zero)
+                        // When there is a positive delay before the third attempt, the mirror is
+                        // not marked missing. It stays eligible and comes back through the outer
+                        // loop's cooldown wait with its next attempt. A Retry-After time already
+                        // in the past gives a delay of zero or less, so the normal retry rules
+                        // apply instead.
+                        if (retryDelay is { } delay && delay > TimeSpan.Zero && attempt < 3)
                         {
+                            attemptsUsed[source.Mirror] = attempt;
                             break;
                         }
                         if (attempt == 3 || !isTemporary)

@@ -4,7 +4,7 @@
  * PCK part. The layout matches the single-file version 3 packer: a header with a size placeholder,
  * compressed-if-smaller payloads, XOR-prefixed table records and a footer, followed by patching
  * the size. All parts are written under temporary names and renamed only after the stream is
- * closed, and any failure deletes every temporary part.
+ * closed, and any failure deletes every temporary part and every part already renamed.
  */
 using System;
 using System.Buffers.Binary;
@@ -74,6 +74,7 @@ public static class PckPackerV3Multipart
             throw new InvalidDataException("Source folder contains no files.");
         }
 
+        bool renamed = false;
         try
         {
             // Only the PCK part exists at first. PKX and PKX1 are created when writes pass their
@@ -137,16 +138,24 @@ public static class PckPackerV3Multipart
             // The renames run after the using block has closed every part. The PKX and PKX1
             // renames are skipped when the archive never reached those parts.
             File.Move(tempPck, output);
+            renamed = true;
             if (File.Exists(tempPkx)) File.Move(tempPkx, outputPkx);
             if (File.Exists(tempPkx1)) File.Move(tempPkx1, outputPkx1);
         }
         catch
         {
-            // Deleting all three temporary names covers a failure at any stage, including a rename
-            // that fails partway through.
+            // Deleting all three temporary names covers a failure at any stage. A rename that
+            // fails partway through also deletes the parts already renamed, since none of the
+            // final names existed before.
             DeleteIfExists(tempPck);
             DeleteIfExists(tempPkx);
             DeleteIfExists(tempPkx1);
+            if (renamed)
+            {
+                DeleteIfExists(output);
+                DeleteIfExists(outputPkx);
+                DeleteIfExists(outputPkx1);
+            }
             throw;
         }
     }

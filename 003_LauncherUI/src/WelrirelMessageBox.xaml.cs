@@ -110,12 +110,15 @@ namespace Launcher.UI
             MessageBoxButton buttons,
             MessageBoxResult defaultResult)
         {
-            // Starts from a lone OK button; only YesNo and OKCancel make the secondary button
-            // visible.
+            // Starts from a lone OK button; YesNo, YesNoCancel and OKCancel make the secondary
+            // button visible, and YesNoCancel adds the cancel button.
             SecondaryButton.Visibility = Visibility.Collapsed;
+            CancelButton.Visibility = buttons == MessageBoxButton.YesNoCancel
+                ? Visibility.Visible
+                : Visibility.Collapsed;
             PrimaryButton.Content = "OK";
 
-            if (buttons == MessageBoxButton.YesNo)
+            if (buttons == MessageBoxButton.YesNo || buttons == MessageBoxButton.YesNoCancel)
             {
                 SecondaryButton.Visibility = Visibility.Visible;
                 PrimaryButton.Content = "Да";
@@ -131,7 +134,11 @@ namespace Launcher.UI
 
             // For example, YesNo with defaultResult No focuses the "Нет" button; any other default
             // focuses the primary one.
-            if (defaultResult == MessageBoxResult.No ||
+            if (defaultResult == MessageBoxResult.Cancel && buttons == MessageBoxButton.YesNoCancel)
+            {
+                CancelButton.Focus();
+            }
+            else if (defaultResult == MessageBoxResult.No ||
                 defaultResult == MessageBoxResult.Cancel)
             {
                 SecondaryButton.Focus();
@@ -144,8 +151,8 @@ namespace Launcher.UI
 
         private void PrimaryButton_Click(object sender, RoutedEventArgs e)
         {
-            // The primary button means Yes only for YesNo and OK for every other set.
-            _result = _buttons == MessageBoxButton.YesNo
+            // The primary button means Yes for YesNo and YesNoCancel, and OK for every other set.
+            _result = _buttons is MessageBoxButton.YesNo or MessageBoxButton.YesNoCancel
                 ? MessageBoxResult.Yes
                 : MessageBoxResult.OK;
 
@@ -156,7 +163,7 @@ namespace Launcher.UI
 
         private void SecondaryButton_Click(object sender, RoutedEventArgs e)
         {
-            _result = _buttons == MessageBoxButton.YesNo
+            _result = _buttons is MessageBoxButton.YesNo or MessageBoxButton.YesNoCancel
                 ? MessageBoxResult.No
                 : MessageBoxResult.Cancel;
 
@@ -166,7 +173,7 @@ namespace Launcher.UI
         private void CloseButton_Click(object sender, RoutedEventArgs e)
         {
             // Gives the close cross the same result as the secondary button, so dismissing counts
-            // as declining.
+            // as declining; with YesNoCancel it and the cancel button give Cancel.
             _result = _buttons == MessageBoxButton.YesNo
                 ? MessageBoxResult.No
                 : MessageBoxResult.Cancel;

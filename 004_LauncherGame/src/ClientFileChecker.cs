@@ -101,7 +101,9 @@ public static class ClientFileChecker
             var relativePath = manifestFile.Path.Replace(
                 Path.AltDirectorySeparatorChar,
                 Path.DirectorySeparatorChar);
-            var fullPath = Path.GetFullPath(Path.Combine(root, relativePath));
+            // Joined to the prefix, so a drive root such as C:\ is not left as the bare, drive-
+            // relative C:.
+            var fullPath = Path.GetFullPath(Path.Combine(rootPrefix, relativePath));
 
             // Rejects entries that resolve outside the root, such as ..\x or C:\GameX\a against
             // root C:\Game. One such entry aborts the whole check with an exception.

@@ -87,7 +87,7 @@ public static class ClientValidator
         string gameExecutablePath;
         try
         {
-            gameExecutablePath = Path.GetFullPath(Path.Combine(clientRoot, config.GameExecutable));
+            gameExecutablePath = Path.GetFullPath(Path.Combine(clientRoot + Path.DirectorySeparatorChar, config.GameExecutable));
         }
         catch (Exception ex)
         {

@@ -63,7 +63,7 @@ public static class GameLauncher
         };
 
         // With UseShellExecute false the file is run directly as a process, not through the shell.
-        var process = Process.Start(processInfo);
+        using var process = Process.Start(processInfo);
 
         if (process is null)
         {

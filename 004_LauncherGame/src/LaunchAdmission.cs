@@ -232,9 +232,15 @@ public static class LaunchAdmission
                         // between this check and the record. If start throws, the mutex is
                         // released and nothing is saved.
                         GameLaunchResult launch = start();
-                        using var process = Process.GetProcessById(launch.ProcessId);
-                        // These ticks are what Alive compares on later calls.
-                        state.Windows.Add(new Window(launch.ProcessId, process.StartTime.ToUniversalTime().Ticks));
+                        try
+                        {
+                            using var process = Process.GetProcessById(launch.ProcessId);
+                            // These ticks are what Alive compares on later calls.
+                            state.Windows.Add(new Window(launch.ProcessId, process.StartTime.ToUniversalTime().Ticks));
+                        }
+                        // A client that has already exited holds no window, but its launch still
+                        // counts toward the rate limit.
+                        catch (Exception exception) when (exception is ArgumentException or InvalidOperationException) { }
                         state.Launches.Add(now);
                         Save(state);
                         // occupied + 1 includes the client just started.

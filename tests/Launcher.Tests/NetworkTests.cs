@@ -41,6 +41,12 @@ public sealed class NetworkTests
             client.Path, "data.bin", data.Length, Data.Sha(Data.Random(200_000, 3)), [served.Url + "files/"], cooldown: new MirrorCooldown()));
         Assert.IsType<InvalidDataException>(Assert.Single(refused.InnerExceptions));
         Assert.Equal(data, File.ReadAllBytes(client["data.bin"]));
+
+        await using var busy = await Served.StartBusyAsync();
+        using var limit = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+        var exhausted = await Assert.ThrowsAsync<AggregateException>(() => VerifiedFileDownloader.DownloadAndReplaceAsync(
+            client.Path, "busy.bin", data.Length, Data.Sha(data), [busy.Url], null, limit.Token, new MirrorCooldown()));
+        Assert.Equal(3, exhausted.InnerExceptions.Count);
     }
 
     [Fact]

@@ -3,6 +3,8 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
 using PatchServer;
 
 namespace Launcher.Tests;
@@ -70,6 +72,22 @@ internal sealed class Served : IAsyncDisposable
     public string Url => PatchServerHost.BaseUrl(_app);
 
     public static async Task<Served> StartAsync(string folder) => new(await PatchServerHost.StartAsync(folder));
+
+    /// <summary>A mirror that answers every request 503 with Retry-After: 1.</summary>
+    public static async Task<Served> StartBusyAsync()
+    {
+        WebApplicationBuilder builder = WebApplication.CreateSlimBuilder();
+        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        WebApplication app = builder.Build();
+        app.Run(context =>
+        {
+            context.Response.StatusCode = 503;
+            context.Response.Headers.RetryAfter = "1";
+            return Task.CompletedTask;
+        });
+        await app.StartAsync();
+        return new(app);
+    }
 
     public ValueTask DisposeAsync() => _app.DisposeAsync();
 }

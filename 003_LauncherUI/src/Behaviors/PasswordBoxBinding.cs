@@ -74,13 +74,15 @@ public static class PasswordBoxBinding
         if (d is not PasswordBox pb) return;
 
         // The handler is detached while the box is written so setting Password does not raise back
-        // into the property; detach then attach leaves exactly one subscription.
+        // into the property; it is attached again only while Attach is true, so there is at most
+        // one subscription.
         pb.PasswordChanged -= PasswordBox_PasswordChanged;
 
         if (!GetIsUpdating(pb))
             pb.Password = e.NewValue as string ?? "";
 
-        pb.PasswordChanged += PasswordBox_PasswordChanged;
+        if (GetAttach(pb))
+            pb.PasswordChanged += PasswordBox_PasswordChanged;
     }
 
     private static void PasswordBox_PasswordChanged(object sender, RoutedEventArgs e)

@@ -1072,7 +1072,7 @@ public sealed class LauncherCoordinator
         var clientRoot = Path.GetFullPath(_config.ClientRoot)
             .TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
         var stageRoot = Path.GetFullPath(Path.Combine(
-            clientRoot,
+            clientRoot + Path.DirectorySeparatorChar,
             ".welrirel-pck-full-stage"));
         var expectedDirectory = Path.GetFullPath(Path.Combine(
             stageRoot,
@@ -1113,7 +1113,7 @@ public sealed class LauncherCoordinator
         var clientRoot = Path.GetFullPath(_config.ClientRoot)
             .TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
         var stageRoot = Path.GetFullPath(Path.Combine(
-            clientRoot,
+            clientRoot + Path.DirectorySeparatorChar,
             stageName));
 
         if (!Directory.Exists(stageRoot))
@@ -1186,7 +1186,7 @@ public sealed class LauncherCoordinator
             ".welrirel-pck-full-stage"
         })
         {
-            var path = Path.GetFullPath(Path.Combine(clientRoot, stageName));
+            var path = Path.GetFullPath(Path.Combine(prefix, stageName));
             if (path.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
             {
                 TryDeletePckDirectory(path);

@@ -61,8 +61,8 @@ internal static class PckBundleStager
             }
             packageProgress.CompleteFile(bundle.Path, bundle.Size);
             // Parallel extraction needs ranges allowed and at least 512 downloads, and it is
-            // capped at four extractors.
-            int extractors = allowRanges && downloads.Count >= 512 ? Math.Min(4, Environment.ProcessorCount / 2) : 1;
+            // capped at four extractors; a single processor still gets one.
+            int extractors = allowRanges && downloads.Count >= 512 ? Math.Clamp(Environment.ProcessorCount / 2, 1, 4) : 1;
             var tasks = new Task[extractors];
             for (int i = 0; i < extractors; i++)
             {

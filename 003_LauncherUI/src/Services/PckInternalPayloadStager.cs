@@ -88,7 +88,7 @@ internal static class PckInternalPayloadStager
         var root = Path.GetFullPath(clientRoot)
             .TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
         var stageRoot = Path.GetFullPath(Path.Combine(
-            root,
+            root + Path.DirectorySeparatorChar,
             StageDirectoryName,
             plan.ArchiveName));
         if (!stageRoot.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) {
@@ -298,7 +298,7 @@ internal static class PckInternalPayloadStager
         var root = Path.GetFullPath(clientRoot)
             .TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
         var stageRoot = Path.GetFullPath(Path.Combine(
-            root,
+            root + Path.DirectorySeparatorChar,
             StageDirectoryName,
             archiveName));
         if (!stageRoot.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) {

@@ -53,7 +53,7 @@ internal static class PckInternalRepairExecutor
         var root = Path.GetFullPath(clientRoot)
             .TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
         var archivePath = Path.GetFullPath(Path.Combine(
-            root,
+            root + Path.DirectorySeparatorChar,
             NormalizePhysicalPath(physicalFile.Path)));
         if (!archivePath.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) {
             throw new InvalidDataException("PCK archive path вышел за пределы клиента.");

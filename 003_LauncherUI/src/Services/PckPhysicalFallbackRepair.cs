@@ -63,7 +63,7 @@ internal static class PckPhysicalFallbackRepair
             throw new DirectoryNotFoundException($"ClientRoot не найден: {clientFull}");
         // ValidateArchiveName has already refused separators and dot names; EnsureInsideRoot is a
         // second check on the combined path.
-        var stageRoot = Path.GetFullPath(Path.Combine(clientFull, StageDirectoryName, archive.Name));
+        var stageRoot = Path.GetFullPath(Path.Combine(clientFull + Path.DirectorySeparatorChar, StageDirectoryName, archive.Name));
         EnsureInsideRoot(clientFull, stageRoot);
         Directory.CreateDirectory(stageRoot);
 
@@ -228,7 +228,7 @@ internal static class PckPhysicalFallbackRepair
         if (parts.Length == 0 || parts.Any(part => part is "." or ".."))
             throw new InvalidDataException($"Некорректный physical PCK path: {relativePath}");
         var normalizedRoot = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-        var resolved = Path.GetFullPath(Path.Combine(normalizedRoot, Path.Combine(parts)));
+        var resolved = Path.GetFullPath(Path.Combine(normalizedRoot + Path.DirectorySeparatorChar, Path.Combine(parts)));
         EnsureInsideRoot(normalizedRoot, resolved);
         return resolved;
     }
