@@ -2,14 +2,8 @@
  * Declares the four outcomes of checking a client file and a positional record, compared by value,
  * that names one file to repair.
  */
-using System.Net.Http;
-using System.Security.Cryptography;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-
 namespace Launcher.Game;
 
-// ── Файллов гүйцэтгэл төлөв ───────────────────────────────────────────
 public enum ClientFileState { Ok, Missing, SizeMismatch, HashMismatch }
 
 public sealed record RepairPlanItem(
