@@ -6,9 +6,7 @@
  * parent-escaping paths, and ValidateSha, which requires a 64-character hex digest. The validators
  * hold no state, and each check stops at the first bad entry.
  */
-using System.Security.Cryptography;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 
 namespace Launcher.Core;
 

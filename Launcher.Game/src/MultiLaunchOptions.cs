@@ -2,8 +2,6 @@
  * Settings for a multi-client start; Validate requires a delay of 1 to 5 seconds and passes the
  * account count to AccountCapacityPolicy.
  */
-using Launcher.Core;
-
 namespace Launcher.Game;
 
 public sealed class MultiLaunchOptions

@@ -3,7 +3,6 @@
  * path is matched to its check entry with separators normalized and case ignored. The plan exposes
  * the file count, total bytes and whether it is empty.
  */
-using System.IO;
 using Launcher.Core;
 
 namespace Launcher.Game;

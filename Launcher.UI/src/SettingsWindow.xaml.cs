@@ -12,9 +12,7 @@ using System.Windows;
 using System.Windows.Input;
 using Launcher.Game;
 using Launcher.UI.Services;
-using System;
 using System.Windows.Controls;
-using System.Linq;
 
 namespace Launcher.UI;
 

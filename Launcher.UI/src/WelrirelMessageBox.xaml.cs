@@ -5,7 +5,6 @@
  * handler writes _result before closing, and Show reads that field after ShowDialog returns.
  */
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Input;
 using Launcher.UI.Services;
 

@@ -7,9 +7,7 @@
  * begins.
  */
 using System.Buffers.Binary;
-using System.Collections.Concurrent;
 using System.IO.Compression;
-using System.Security.Cryptography;
 using System.Text;
 
 namespace PckCore;

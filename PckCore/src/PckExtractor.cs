@@ -6,7 +6,6 @@
  * progress in steps of about a thousandth of the entries.
  */
 using System.IO.Compression;
-using System.Security.Cryptography;
 
 namespace PckCore;
 

@@ -7,9 +7,7 @@
  * locates the table through an XORed offset. Finally, the real archive size is written over the
  * placeholder.
  */
-using System;
 using System.Buffers.Binary;
-using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq.Expressions;

@@ -7,12 +7,9 @@
  * UInt32.MaxValue, and going past that range makes the pack fail with InvalidDataException,
  * leaving no output.
  */
-using System;
 using System.Buffers.Binary;
-using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
-using System.Security.Cryptography;
 using System.Text;
 
 namespace PckCore;

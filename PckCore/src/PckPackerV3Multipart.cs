@@ -6,12 +6,9 @@
  * the size. All parts are written under temporary names and renamed only after the stream is
  * closed, and any failure deletes every temporary part and every part already renamed.
  */
-using System;
 using System.Buffers.Binary;
-using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
-using System.Security.Cryptography;
 using System.Text;
 
 namespace PckCore;

@@ -2,7 +2,6 @@
  * Reads fields at fixed distances from the archive's end, picks the layout by version, decodes the
  * table offset with the profile's key and reports it with a bounds flag rather than rejecting it.
  */
-using System.IO;
 using System.Text;
 
 namespace PckCore;

@@ -3,7 +3,6 @@
  * release directory apart from the stale ones, and ForFile rotates a list so that different files
  * start on different mirrors.
  */
-using System;
 using System.Collections.Generic;
 using System.Linq;
 

@@ -3,7 +3,6 @@
  * embedded in the assembly, then hands it to LoadRuntimeJson, which rewrites a few keys in the
  * parsed tree and passes the re-serialized text to LauncherConfigLoader.LoadJson.
  */
-using System;
 using System.IO;
 using System.Reflection;
 using System.Text;

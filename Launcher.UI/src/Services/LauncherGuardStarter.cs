@@ -4,7 +4,6 @@
  * shell and no window.
  */
 using System.Diagnostics;
-using System.IO;
 
 namespace Launcher.UI.Services;
 

@@ -5,7 +5,6 @@
  * again when it ends, so a report callback captured by a finished run stops forwarding. StopAsync
  * cancels the current run and waits for it, swallowing whatever it throws.
  */
-using System.Threading;
 using Launcher.Core;
 
 namespace Launcher.UI.Services;

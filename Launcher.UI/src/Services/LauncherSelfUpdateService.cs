@@ -8,7 +8,6 @@
  * UpdateCheckFailed, while cancellation passes through unchanged.
  */
 using System.Diagnostics;
-using System.IO;
 using System.Net.Http;
 using System.Security.Cryptography;
 using Launcher.Core;

@@ -5,7 +5,6 @@
  * preset that fits. A preset fits when each of its required sides is at most the matching
  * work-area side minus 20.
  */
-using System.IO;
 using System.Text.Json;
 using System.Windows;
 

@@ -5,7 +5,6 @@
  * valid table offset and the expected version. It then hashes every entry and demands exactly the
  * expected set of paths, sizes and SHA-256 values.
  */
-using System.IO;
 using PckCore;
 
 namespace Launcher.UI.Services;

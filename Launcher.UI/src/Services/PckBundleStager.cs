@@ -9,12 +9,10 @@
  */
 using Launcher.Core;
 using Launcher.Network;
-using System.IO;
 using System.IO.Compression;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.Json;
 
 namespace Launcher.UI.Services;
 

@@ -3,7 +3,6 @@
  * stage root and byte total.
  */
 using System.Buffers;
-using System.Buffers.Binary;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Net.Http;
@@ -12,7 +11,6 @@ using System.Security.Cryptography;
 using Launcher.Core;
 using Launcher.Network;
 using NetworkVerifiedFileDownloader = Launcher.Network.VerifiedFileDownloader;
-using PckCore;
 
 namespace Launcher.UI.Services;
 

@@ -4,7 +4,6 @@
  * the archive has not changed.
  */
 using Launcher.Core;
-using Launcher.Network;
 using Launcher.Security;
 using System.IO;
 using System.IO.Compression;

@@ -7,7 +7,6 @@
  * backups in reverse order. The path helpers reject rooted, dot-segment or escaping paths, so
  * staging and installing both stay inside their roots.
  */
-using System.IO;
 using System.Security.Cryptography;
 using Launcher.Core;
 using Launcher.Network;

@@ -5,7 +5,6 @@
  * those two setters raise change notices for them. The slot number is fixed at construction and is
  * also used for the fallback name.
  */
-using System;
 using Launcher.Game;
 
 namespace Launcher.UI.ViewModels;

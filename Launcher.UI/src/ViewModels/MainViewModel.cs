@@ -7,9 +7,7 @@
  * that snapshot. Account slots and launch settings are loaded at construction and written back
  * through LauncherAccountService.
  */
-using System;
 using System.Collections.ObjectModel;
-using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Runtime.CompilerServices;

@@ -3,7 +3,6 @@
  * writes the field and notifies only when the value differs, and its result lets callers
  * re-announce derived properties.
  */
-using System.Collections.Generic;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 
