@@ -24,7 +24,6 @@ public static class PckReader
         short patchVersion = br.ReadInt16();
 
         long tableOffset;
-        long firstOffset;
         int indexSize;
 
         switch (version)
