@@ -7,8 +7,6 @@
  * only when a write first reaches their range. An archive smaller than PckMaxSize therefore leaves
  * a single file.
  */
-using System.IO;
-
 namespace PckCore;
 
 /// <summary>

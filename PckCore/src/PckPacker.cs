@@ -8,10 +8,6 @@
  * placeholder.
  */
 using System.Buffers.Binary;
-using System.Data;
-using System.IO;
-using System.Linq.Expressions;
-using System.Security.Cryptography;
 using System.Text;
 
 namespace PckCore;

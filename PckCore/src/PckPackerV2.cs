@@ -8,7 +8,6 @@
  * leaving no output.
  */
 using System.Buffers.Binary;
-using System.IO;
 using System.IO.Compression;
 using System.Text;
 

@@ -7,7 +7,6 @@
  * closed, and any failure deletes every temporary part and every part already renamed.
  */
 using System.Buffers.Binary;
-using System.IO;
 using System.IO.Compression;
 using System.Text;
 

@@ -3,8 +3,6 @@
  * recorded size, throwing at the first failure. One archive stream is shared across all entries,
  * and each check seeks to that entry's offset.
  */
-using System.Collections.Generic;
-using System.IO;
 using System.IO.Compression;
 
 namespace PckCore;

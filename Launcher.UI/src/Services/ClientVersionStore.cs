@@ -4,7 +4,6 @@
  * to the older one, re-saving its value in the new place. Save writes through a temporary file and
  * then removes the older file and its temporary copy.
  */
-using System.IO;
 using System.Text;
 
 namespace Launcher.UI.Services;

@@ -3,9 +3,6 @@
  * release directory apart from the stale ones, and ForFile rotates a list so that different files
  * start on different mirrors.
  */
-using System.Collections.Generic;
-using System.Linq;
-
 namespace Launcher.UI.Services;
 
 internal static class DownloadMirrorOrder

@@ -3,8 +3,6 @@
  * embedded in the assembly, then hands it to LoadRuntimeJson, which rewrites a few keys in the
  * parsed tree and passes the re-serialized text to LauncherConfigLoader.LoadJson.
  */
-using System.IO;
-using System.Reflection;
 using System.Text;
 using System.Text.Json.Nodes;
 using Launcher.Core;

@@ -8,7 +8,6 @@
  * fills its own slice of 0–100.
  */
 using System.Diagnostics;
-using System.Net.Http;
 using Launcher.Core;
 using Launcher.Game;
 using Launcher.Network;

@@ -5,7 +5,6 @@
  * and those entries. When both fail, each profile's error message goes into one combined
  * exception.
  */
-using Launcher.Game;
 using PckCore;
 
 namespace Launcher.UI.Services;

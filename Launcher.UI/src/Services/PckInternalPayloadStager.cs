@@ -3,10 +3,6 @@
  * stage root and byte total.
  */
 using System.Buffers;
-using System.Collections.Concurrent;
-using System.IO;
-using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using Launcher.Core;
 using Launcher.Network;

@@ -6,7 +6,6 @@
  * source-client archive and returns true, or writes a delta and returns false. The records at the
  * end carry the paths, sizes and hashes that both the stager and this executor read.
  */
-using System.IO;
 using Launcher.Core;
 
 namespace Launcher.UI.Services;

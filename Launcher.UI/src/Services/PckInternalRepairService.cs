@@ -4,12 +4,6 @@
  * the archive has not changed.
  */
 using Launcher.Core;
-using Launcher.Security;
-using System.IO;
-using System.IO.Compression;
-using System.Net.Http;
-using System.Security.Cryptography;
-using System.Text.Json;
 using PckCore;
 
 namespace Launcher.UI.Services;

@@ -8,9 +8,6 @@
  * through LauncherAccountService.
  */
 using System.Collections.ObjectModel;
-using System.Linq;
-using System.Runtime.InteropServices;
-using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using System.Windows.Media;
 using Launcher.Core;

@@ -6,7 +6,6 @@
  * when no new reply arrives.
  */
 using System.Diagnostics;
-using System.Text.Json;
 using System.Text.Json.Serialization;
 
 namespace Welrirel.Admission;
