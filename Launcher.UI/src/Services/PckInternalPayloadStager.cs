@@ -6,7 +6,6 @@ using System.Buffers;
 using System.Security.Cryptography;
 using Launcher.Core;
 using Launcher.Network;
-using NetworkVerifiedFileDownloader = Launcher.Network.VerifiedFileDownloader;
 
 namespace Launcher.UI.Services;
 
@@ -239,7 +238,7 @@ internal static class PckInternalPayloadStager
                             .ForFile(currentMirrors, index)
                             .Concat(DownloadMirrorOrder.ForFile(retainedMirrors, index))
                             .ToArray();
-                        await NetworkVerifiedFileDownloader.DownloadAndReplaceAsync(
+                        await VerifiedFileDownloader.DownloadAndReplaceAsync(
                             stageRoot,
                             operation.DownloadPath,
                             operation.Size,
