@@ -99,7 +99,7 @@ public partial class SettingsWindow : Window
             UpdateGameSettingsTabsEnabled();
             GameSettingsStatusText.Text = "Игровые настройки недоступны: " + ex.Message;
             GameSettingsStatusText.Foreground = new System.Windows.Media.SolidColorBrush(
-                System.Windows.Media.Color.FromRgb((byte)0xB0, (byte)0x45, (byte)0x30));
+                System.Windows.Media.Color.FromRgb(0xB0, 0x45, 0x30));
         }
     }
 
@@ -209,13 +209,13 @@ public partial class SettingsWindow : Window
         {
             GameSettingsStatusText.Text = "Настройки игры будут применяться лаунчером при сохранении.";
             GameSettingsStatusText.Foreground = new System.Windows.Media.SolidColorBrush(
-                System.Windows.Media.Color.FromRgb((byte)0x70, (byte)0x84, (byte)0x49));
+                System.Windows.Media.Color.FromRgb(0x70, 0x84, 0x49));
         }
         else
         {
             GameSettingsStatusText.Text = "Игровые настройки не изменяются лаунчером. systemsettings.ini останется без изменений.";
             GameSettingsStatusText.Foreground = new System.Windows.Media.SolidColorBrush(
-                System.Windows.Media.Color.FromRgb((byte)0x8E, (byte)0x6A, (byte)0x44));
+                System.Windows.Media.Color.FromRgb(0x8E, 0x6A, 0x44));
         }
     }
 
