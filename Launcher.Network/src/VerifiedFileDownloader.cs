@@ -173,7 +173,7 @@ public static class VerifiedFileDownloader
                         {
                             retryDelay = serverException.RetryAt is { } retryAt
                                 ? retryAt - DateTimeOffset.UtcNow
-                                : TimeSpan.FromSeconds(30);
+                                : MirrorCooldown.FullFailureCooldown;
                             activeCooldown.RecordFailure(source.Uri, serverException);
                         }
                         else if (isTemporary && attempt == 3)
