@@ -21,8 +21,9 @@ public static class PckPacker
     private const int EntrySizeV3 = 288;
     private const int DescriptionFieldSize = 252;
     private const string Description = "Angelica File Package, Perfect World Co. Ltd. 2002~2008. All Rights Reserved.\r\nCreated by WinPCK v1.33.0.2";
-    public static void PackV3
-        (string sourceDirectory, string outputPck, PckKeyProfile profile,
+
+    public static void PackV3(
+        string sourceDirectory, string outputPck, PckKeyProfile profile,
         IProgress<PckPackProgress>? progress = null)
     {
         string source = Path.GetFullPath(sourceDirectory);
@@ -181,9 +182,9 @@ public static class PckPacker
         return result;
     }
 
-    internal static void WriteFooterV3
-(BinaryWriter bw, long fileTableOffset,
-int entryCount, PckKeyProfile profile)
+    internal static void WriteFooterV3(
+        BinaryWriter bw, long fileTableOffset,
+        int entryCount, PckKeyProfile profile)
     {
         // Footer order: Asig1, the shorts 3 and 2, the XORed table offset, a zero int, the
         // 252-byte description, Asig2, a zero int, the entry count, then the two shorts again.
