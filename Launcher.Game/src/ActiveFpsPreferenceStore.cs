@@ -41,14 +41,14 @@ public static class ActiveFpsPreferenceStore
             var path = GetSettingsPath();
             if (!File.Exists(path))
             {
-                return 0;
+                return DefaultValue;
             }
 
             // Trim drops whitespace such as a trailing newline, so "144\n" loads as 144. "50"
             // parses but is not in the list, so it loads as 0.
             return int.TryParse(File.ReadAllText(path, Encoding.UTF8).Trim(), out var value) && IsSupported(value)
                 ? value
-                : 0;
+                : DefaultValue;
         }
         catch
         {
