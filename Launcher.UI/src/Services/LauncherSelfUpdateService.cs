@@ -36,13 +36,12 @@ public static class LauncherSelfUpdateService
         Action<LauncherStatus> applyStatus,
         CancellationToken cancellationToken = default)
     {
-        string checkUrl = config.LauncherUpdateManifestUrl;
         const string mirrorCheckRoot = "https://mirror.launcher.example/";
         LauncherUpdateCheckResult check;
         try
         {
             check = await ReleaseMetadataFallback.FetchAsync(
-                checkUrl,
+                config.LauncherUpdateManifestUrl,
                 [mirrorCheckRoot],
                 "launcher.json",
                 (url, token) => LauncherUpdateClient.CheckAsync(config.LauncherVersion, url, token),
@@ -63,8 +62,7 @@ public static class LauncherSelfUpdateService
             return false;
         }
 
-        bool knownUpdate = check.Decision.LatestVersion is not null;
-        if (knownUpdate)
+        if (check.Decision.LatestVersion is not null)
         {
             applyStatus(new LauncherStatus(
                 LauncherState.Updating,
