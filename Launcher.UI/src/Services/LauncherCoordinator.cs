@@ -117,14 +117,12 @@ public sealed class LauncherCoordinator
 
         // Like the version, the manifest is fetched through the mirror fallback, using its
         // mirror-relative path.
-        var fetchedManifest = await ReleaseMetadataFallback.FetchAsync(
+        var manifest = (await ReleaseMetadataFallback.FetchAsync(
             _config.ManifestUrl,
             _config.ReleaseMetadataMirrors,
             "client/manifest.json",
             RemoteManifestClient.FetchAsync,
-            cancellationToken);
-
-        var manifest = fetchedManifest.Manifest;
+            cancellationToken)).Manifest;
 
         // Guards against a version file and manifest taken from different releases. Only runs when
         // a remote version was actually fetched.
@@ -639,7 +637,7 @@ public sealed class LauncherCoordinator
                                 repaired = true;
                                 fallbackVerify(new LauncherStatus(
                                     LauncherState.DownloadingPck,
-                                    "PCK " + archive.Name +": full fallback успешно завершён.",
+                                    "PCK " + archive.Name + ": full fallback успешно завершён.",
                                     100));
                             }
                             finally
@@ -1121,11 +1119,9 @@ public sealed class LauncherCoordinator
 
         try
         {
-            var hasFiles = Directory
+            if (!Directory
                 .EnumerateFiles(stageRoot, "*", SearchOption.AllDirectories)
-                .Any();
-
-            if (!hasFiles)
+                .Any())
             {
                 Directory.Delete(stageRoot, recursive: true);
             }
