@@ -139,7 +139,7 @@ internal static class PckInternalChecker
         PckInternalManifest manifest,
         PckInternalRepairPlan plan)
     {
-        using var __ = new PckArchiveStream(snapshot.Path);
+        using var archiveLock = new PckArchiveStream(snapshot.Path);
         var serverEntries = PckEntryReader.ReadEntries(snapshot.Path, LauncherPckPrivateProfile.Server);
         var checkedByPath = snapshot.Entries.ToDictionary(
             entry => NormalizeInternalPath(entry.Path));
