@@ -2,7 +2,6 @@
  * Records for repair payloads staged as local files, each tied to its repair operation, with the
  * stage root and byte total.
  */
-using System.Buffers;
 using System.Security.Cryptography;
 using Launcher.Core;
 using Launcher.Network;
@@ -115,7 +114,7 @@ internal static class PckInternalPayloadStager
             }
             // Convert.FromHexString throws on non-hex or odd-length text; valid hex of the wrong
             // length is rejected here, since exactly 64 hex digits give 32 bytes.
-            if (Convert.FromHexString(operation.Sha256).Length != 32) {
+            if (Convert.FromHexString(operation.Sha256).Length != SHA256.HashSizeInBytes) {
                 throw new InvalidDataException("Некорректный SHA-256 PCK payload.");
             }
             var destination = Path.GetFullPath(Path.Combine(
@@ -134,7 +133,7 @@ internal static class PckInternalPayloadStager
 
         // Sum of the two largest files of at least 64 MiB, e.g. 100 MiB + 80 MiB = 180 MiB, or 0
         // when there are none; it serves as extra disk headroom for ranged downloads.
-        var maxFileSize = downloads
+        var rangeHeadroom = downloads
             .Where(operation => operation.Size >= RangeDownloadThreshold)
             .OrderByDescending(operation => operation.Size)
             .Take(2)
@@ -143,10 +142,10 @@ internal static class PckInternalPayloadStager
         var bulkWorkerLimit = GetBulkWorkerLimit(
             Environment.ProcessorCount,
             gcMemory.TotalAvailableMemoryBytes);
-        var useRanges = maxFileSize > 0
+        var useRanges = rangeHeadroom > 0
             && bulkWorkerLimit > StandardParallelDownloads
             && new DriveInfo(Path.GetPathRoot(stageRoot)!).AvailableFreeSpace >=
-                totalBytes + maxFileSize;
+                totalBytes + rangeHeadroom;
         // An explicit value wins; otherwise 512+ files averaging ≤256 KiB use the full bulk limit,
         // and anything else gets min(8, limit / 2), e.g. limit 16 gives 8 and limit 8 gives 4.
         var workers = maxParallelDownloads ??
