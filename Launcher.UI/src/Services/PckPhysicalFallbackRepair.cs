@@ -265,7 +265,7 @@ internal static class PckPhysicalFallbackRepair
         {
             throw new InvalidDataException($"Некорректный physical PCK SHA-256: {file.Path}", exception);
         }
-        if (hash.Length != 32)
+        if (hash.Length != SHA256.HashSizeInBytes)
             throw new InvalidDataException($"Physical PCK SHA-256 должен быть 32 bytes: {file.Path}");
     }
 

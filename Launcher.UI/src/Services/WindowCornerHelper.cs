@@ -24,8 +24,7 @@ public static class WindowCornerHelper
     {
         ArgumentNullException.ThrowIfNull(window);
 
-        var helper = new WindowInteropHelper(window);
-        var handle = helper.Handle;
+        var handle = new WindowInteropHelper(window).Handle;
         if (handle == IntPtr.Zero)
             return;
 
