@@ -190,9 +190,9 @@ public sealed class MainViewModel : ViewModelBase
     /// </summary>
     public bool IsInstallRequired =>
         !File.Exists(Path.Combine(Config.GameClientRoot, Config.GameExecutable)) ||
-        File.Exists(Path.Combine(Config.ClientRoot, ".welrirel-install.pending"));
+        File.Exists(Path.Combine(Config.ClientRoot, FullClientInstaller.PendingFile));
     public string PrimaryActionText => IsBusy ? "ПОДОЖДИТЕ" : IsInstallRequired
-        ? (File.Exists(Path.Combine(Config.ClientRoot, ".welrirel-install.pending")) ? "ПРОДОЛЖИТЬ" : "УСТАНОВИТЬ")
+        ? (File.Exists(Path.Combine(Config.ClientRoot, FullClientInstaller.PendingFile)) ? "ПРОДОЛЖИТЬ" : "УСТАНОВИТЬ")
         : "ИГРАТЬ";
     public bool CanPlay => !IsBusy;
     public bool CanCheckFiles => !IsBusy;
