@@ -68,17 +68,17 @@ public static class PckEntryReader
 
             // The first word XOR Key1 gives the stored record length; for example, stored 0x1234
             // with Key1 0x1000 gives 0x0234, which is 564 bytes.
-            int size1 = storedKey1 ^ profile.Key1;
+            int recordSize = storedKey1 ^ profile.Key1;
 
-            if (size1 <= 0 || size1 > MaxStoredEntrySize)
+            if (recordSize <= 0 || recordSize > MaxStoredEntrySize)
             {
                 throw new InvalidDataException(
-                    $"Invalid entry size {size1} at index {i}.");
+                    $"Invalid entry size {recordSize} at index {i}.");
             }
 
             // The second word must equal that length XOR Key2, so both profile keys are checked on
             // every record.
-            int expectedKey2 = size1 ^ profile.Key2;
+            int expectedKey2 = recordSize ^ profile.Key2;
 
             if (storedKey2 != expectedKey2)
             {
@@ -86,17 +86,17 @@ public static class PckEntryReader
                     $"KEY_2 validation failed at entry {i}.");
             }
 
-            if (fs.Position + size1 > tableEnd)
+            if (fs.Position + recordSize > tableEnd)
             {
                 throw new InvalidDataException(
                     $"Entry {i} exceeds table boundary.");
             }
 
-            byte[] stored = reader.ReadBytes(size1);
+            byte[] stored = reader.ReadBytes(recordSize);
 
             // ReadBytes returns a shorter array at end of stream instead of throwing, so the
             // length is compared here.
-            if (stored.Length != size1)
+            if (stored.Length != recordSize)
             {
                 throw new EndOfStreamException(
                     $"Unexpected end of table at entry {i}.");
@@ -109,13 +109,13 @@ public static class PckEntryReader
                 case 2:
                     // A 200-byte stored V2 record is below 276 and is inflated; a 276-byte one is
                     // parsed raw.
-                    raw = size1 < V2CanonicalSize
+                    raw = recordSize < V2CanonicalSize
                         ? Decompress(stored)
                         : stored;
                     break;
 
                 case 3:
-                    raw = size1 < V3CanonicalSize
+                    raw = recordSize < V3CanonicalSize
                         ? Decompress(stored)
                         : stored;
                     break;
